@@ -27,7 +27,7 @@ namespace BuscarActualizacion
 		public void Iniciar()
 		{
 
-			if (licencia != null)
+			if (!string.IsNullOrEmpty(licencia))
 			{
 				System.Threading.Tasks.Task.Run(() => DescargarArchivoAsync());
 			}
@@ -102,6 +102,7 @@ namespace BuscarActualizacion
 					if (ventana.GetCancelado())
 					{
 						ventana.EstadoAsync(0);
+						writerstream.Close();
 						try { File.Delete(path + @"\" + nombrearchivo); } catch { }
 						ventana.AñadirLogAsync(Res.Traductor.log31b + " (v." + version + ")... #&warn", 1);
 						ventana.TerminarAsync(false);

@@ -1,3 +1,4 @@
+using CommunityToolkit.Mvvm.ComponentModel;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
@@ -79,4 +80,13 @@ internal partial class CtlFinInstalacion : UserControl
             viVM.CerrarAsync(ok ? TipoCierre.SalirOk : TipoCierre.SalirError);
         });
     }
+}
+internal partial class CtlFinInstalacionViewModel : ObservableObject
+{
+    [ObservableProperty]
+    private bool resOk = true;
+    [ObservableProperty]
+    private bool resWarn;
+    [ObservableProperty]
+    private bool resError;
 }
