@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using Globales;
 
 namespace Tests;
@@ -14,17 +13,13 @@ public class CriptografiaTests
         Assert.Equal("La descarga ha fallado", Criptografia.DescifrarMensaje("ABCD7EFGH12X", cifrado));
     }
 
-    // A wrong key fails the padding (the exception passes through) or the checksum ("Error").
+    // A wrong key fails the padding or the checksum: both give "Error", with no exception.
     [Fact]
     public void OtraClaveNoDevuelveElMensaje()
     {
         string cifrado = Criptografia.CifrarMensaje("ABCD7EFGH12X", "mensaje");
 
-        string resultado;
-        try { resultado = Criptografia.DescifrarMensaje("ZZZZ7EFGH12X", cifrado); }
-        catch (CryptographicException) { resultado = "Error"; }
-
-        Assert.Equal("Error", resultado);
+        Assert.Equal("Error", Criptografia.DescifrarMensaje("ZZZZ7EFGH12X", cifrado));
     }
 
     [Theory]

@@ -277,10 +277,10 @@ internal partial class CtlInstalacion : UserControl
         //Esperar a que se vacíe la cola
         while (true)
         {
-            // Blocks the caller until the timer has drained the queue, so the final line is
-            // written after every earlier one.
+            // Blocks the caller until the timer has drained the queue and posted every entry
+            // (it is stopped while it posts), so the final line is written after every earlier one.
             lock (colaLog)
-                if (colaLog.Count == 0) break;
+                if (colaLog.Count == 0 && timerProcesarCola.Enabled) break;
             Thread.Sleep(1000);
         }
         Dispatcher.Invoke(() =>
@@ -299,7 +299,7 @@ internal partial class CtlInstalacion : UserControl
             if (cancelar == 1) viVM.CerrarAsync(TipoCierre.PasarAFinalCancelado);
             else if (Reiniciar && ok) viVM.CerrarAsync(TipoCierre.Reiniciar);
             else viVM.CerrarAsync(ok ? TipoCierre.PasarAFinalOk : TipoCierre.PasarAFinalError);
-        });
+        }, DispatcherPriority.Background);// After the entries the timer posted at this priority
     }
     private void EscribirArchivoLog()
     {
@@ -343,19 +343,19 @@ internal partial class CtlInstalacionViewModel : ObservableObject
             if (pbEstado < PbEstadoMax)
             {
                 if (pbTextoEstadoVisible == Visibility.Hidden)
-                    SetProperty(ref pbTextoEstadoVisible, Visibility.Visible, nameof(PbEstado));
+                    SetProperty(ref pbTextoEstadoVisible, Visibility.Visible, nameof(PbTextoEstadoVisible));
                 if (pbEstadoIndeterminado)
-                    SetProperty(ref pbEstadoIndeterminado, false, nameof(PbEstado));
+                    SetProperty(ref pbEstadoIndeterminado, false, nameof(PbEstadoIndeterminado));
                 return;
             }
-            SetProperty(ref pbEstadoIndeterminado, true, nameof(PbEstado));
-            SetProperty(ref pbTextoEstadoVisible, Visibility.Hidden, nameof(PbEstado));
+            SetProperty(ref pbEstadoIndeterminado, true, nameof(PbEstadoIndeterminado));
+            SetProperty(ref pbTextoEstadoVisible, Visibility.Hidden, nameof(PbTextoEstadoVisible));
             return;
         }
         // Values above the maximum are clamped to it and leave the bar determinate.
         SetProperty(ref pbEstado, PbEstadoMax, nameof(PbEstado));
-        SetProperty(ref pbEstadoIndeterminado, false, nameof(PbEstado));
-        SetProperty(ref pbTextoEstadoVisible, Visibility.Hidden, nameof(PbEstado));
+        SetProperty(ref pbEstadoIndeterminado, false, nameof(PbEstadoIndeterminado));
+        SetProperty(ref pbTextoEstadoVisible, Visibility.Hidden, nameof(PbTextoEstadoVisible));
     }
 }
 internal partial class VInstalacionModel : ObservableObject

@@ -76,7 +76,7 @@ namespace Globales
                 return "Error";
 
             int ivLength = (cypByte[0] << 24) | cypByte[1] << 16 | cypByte[2] << 8 | cypByte[3];
-            if (ivLength > cypByte.Length || ivLength < 0) return "Error";
+            if (ivLength != 16 || ivLength > cypByte.Length - 4) return "Error";
 
             string msjResultado = "";
             string checkSum;
@@ -96,6 +96,10 @@ namespace Globales
                 {
                     reader = new StreamReader(cryp);
                     msjResultado = reader.ReadToEnd();
+                }
+                catch (CryptographicException)
+                {
+                    return "Error";
                 }
                 finally
                 {
