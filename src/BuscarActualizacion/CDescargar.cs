@@ -92,7 +92,7 @@ namespace BuscarActualizacion
 
 				readerstream = new BinaryReader(respuesta.Content.ReadAsStream());
 
-				ventana.EstadoAsync(-(long)(respuesta.Content.Headers.ContentLength ?? 0));
+				ventana.EstadoAsync(-(respuesta.Content.Headers.ContentLength ?? 0));
 				byte[] buffer = new byte[1024];
 				int leido = 0;
 				writerstream = new BinaryWriter(File.Open(path + @"\" + nombrearchivo, FileMode.Create));
@@ -108,7 +108,7 @@ namespace BuscarActualizacion
 						ventana.TerminarAsync(false);
 						return;
 					}
-					leido = readerstream.Read(buffer, 0, 1024);
+					leido = readerstream.Read(buffer, 0, buffer.Length);
 					writerstream.Write(buffer, 0, leido);
 					escrito += leido;
 					ventana.EstadoAsync(escrito);

@@ -63,7 +63,7 @@ internal partial class CtlInstalacion : UserControl
     }
     public void QuitarLogAsync(byte reemplazar)//Quitar contenido del último párrafo (en la cola)
     {
-        lock (colaLog) colaLog.Enqueue((null!, reemplazar));
+        lock (colaLog) colaLog.Enqueue((null, reemplazar));
     }
     //Añadir a la ventana
     private void TimerProcesarColaTick(object? sender, EventArgs e)
