@@ -33,10 +33,10 @@ namespace BuscarActualizacion
 
             // Spanish, Catalan, Galician and Basque UI cultures all switch to the Spanish
             // dictionary.
-            if (System.Threading.Thread.CurrentThread.CurrentUICulture.TwoLetterISOLanguageName == "es" ||
-                System.Threading.Thread.CurrentThread.CurrentUICulture.TwoLetterISOLanguageName == "ca" ||
-                System.Threading.Thread.CurrentThread.CurrentUICulture.TwoLetterISOLanguageName == "gl" ||
-                System.Threading.Thread.CurrentThread.CurrentUICulture.TwoLetterISOLanguageName == "eu")
+            if (Thread.CurrentThread.CurrentUICulture.TwoLetterISOLanguageName == "es" ||
+                Thread.CurrentThread.CurrentUICulture.TwoLetterISOLanguageName == "ca" ||
+                Thread.CurrentThread.CurrentUICulture.TwoLetterISOLanguageName == "gl" ||
+                Thread.CurrentThread.CurrentUICulture.TwoLetterISOLanguageName == "eu")
             {
                 // This replaces the merged dictionary at index 1. App.xaml must declare at least
                 // two, or RemoveAt throws.

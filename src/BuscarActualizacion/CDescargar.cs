@@ -45,7 +45,7 @@ namespace BuscarActualizacion
 
 			try
 			{
-				Dictionary<string, string> JSONDatosVersion = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(System.IO.File.ReadAllText(path + @"\versionaire.json")) ?? throw new Exception("Version null");
+				Dictionary<string, string> JSONDatosVersion = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path + @"\versionaire.json")) ?? throw new Exception("Version null");
 				version = JSONDatosVersion["Version"];
 			}
 			catch (Exception e)
@@ -157,7 +157,7 @@ namespace BuscarActualizacion
 
 			try
 			{
-				Dictionary<string, string> JSONDatosVersion = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(System.IO.File.ReadAllText(path + @"\versionaire.json")) ?? throw new Exception("datos nulos");
+				Dictionary<string, string> JSONDatosVersion = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path + @"\versionaire.json")) ?? throw new Exception("datos nulos");
 				version = JSONDatosVersion["Version"].Replace(".", "_");
 			}
 			catch (Exception e)

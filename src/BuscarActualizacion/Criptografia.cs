@@ -64,7 +64,7 @@ namespace BuscarActualizacion
         public static string GetMd5Hash(string input)
         {
             string ret = "";
-            using (MD5 md5 = System.Security.Cryptography.MD5.Create())
+            using (MD5 md5 = MD5.Create())
             {
                 byte[] data = md5.ComputeHash(Encoding.Default.GetBytes(input));
                 md5.Clear();

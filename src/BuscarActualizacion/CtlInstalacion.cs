@@ -315,7 +315,7 @@ internal partial class CtlInstalacion : UserControl
         {
             using var file = new FileStream(viVM.Path + "\\update.log", FileMode.Create);
             var doc = new TextRange(((RichTextBox)Expander1.Content).Document.ContentStart, ((RichTextBox)Expander1.Content).Document.ContentEnd);
-            doc.Save(file, System.Windows.DataFormats.Text);
+            doc.Save(file, DataFormats.Text);
         }
         catch { }
         semTexto.Release();
